@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Threading.Tasks;
+using Evdavel;
+using Xunit;
+
+namespace Tests
+{
+    // Every test here owns the pipe "EvdavelService" for its length, so they run one at a time.
+    [CollectionDefinition("pipe", DisableParallelization = true)]
+    public class PipeCollection { }
+
+    [Collection("pipe")]
+    public class EvbeTraTests
+    {
+        // The service stand-in, started as a process of its own; it has written its pid file once
+        // it prints its first line.
+        static Process StartService()
+        {
+            Process service = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "EvdavelVPS"))
+            {
+                RedirectStandardOutput = true
+            });
+            service.StandardOutput.ReadLine();
+            return service;
+        }
+
+        static void EndService(Process service)
+        {
+            service.Kill();
+            service.WaitForExit();
+            service.Dispose();
+        }
+
+        static bool Next(BlockingCollection<bool> states)
+        {
+            Assert.True(states.TryTake(out bool state, TimeSpan.FromSeconds(5)), "no running state was reported");
+            return state;
+        }
+
+        [Fact]
+        public void RunningStateFollowsTheServiceUntilClose()
+        {
+            BlockingCollection<bool> states = new BlockingCollection<bool>();
+            EvbeTra controller = new EvbeTra();
+            controller.OnRunningStateChange = states.Add;
+            Process service = StartService();
+            while (!Next(states)) { }
+
+            EndService(service);
+            Assert.False(Next(states));
+            service = StartService();
+            Assert.True(Next(states));
+
+            controller.Close();
+            EndService(service);
+            Assert.False(states.TryTake(out _, TimeSpan.FromSeconds(2)), "the watchdog still reports after Close");
+        }
+
+        [Fact]
+        public async Task EachSwitchIsStoredAndReadBackOnItsOwn()
+        {
+            Process service = StartService();
+            EvbeTra controller = new EvbeTra();
+            List<(EvbeTra.Setting, object)> successes = new List<(EvbeTra.Setting, object)>();
+            controller.OnSuccess = (setting, value) => successes.Add((setting, value));
+            Assert.True(controller.Connect());
+
+            Action[] enable = { controller.EnableWAL, controller.EnableWOA, controller.EnableWALWithExternalMonitor, controller.EnableWOAWithExternalMonitor };
+            Action[] disable = { controller.DisableWAL, controller.DisableWOA, controller.DisableWALWithExternalMonitor, controller.DisableWOAWithExternalMonitor };
+            Func<Task<bool>>[] get = { controller.GetWALEnabled, controller.GetWOAEnabled, controller.GetWALEnabledWithExternalMonitor, controller.GetWOAEnabledWithExternalMonitor };
+            for (int i = 0; i < 4; i++)
+            {
+                enable[i]();
+                Assert.Equal(Enumerable.Range(0, 4).Select(j => j <= i), await Task.WhenAll(get.Select(g => g())));
+            }
+            for (int i = 0; i < 4; i++)
+            {
+                disable[i]();
+                Assert.Equal(Enumerable.Range(0, 4).Select(j => j > i), await Task.WhenAll(get.Select(g => g())));
+            }
+            Assert.Equal((EvbeTra.Setting.WALEnabled, (object)true), successes[0]);
+            Assert.Equal((EvbeTra.Setting.EnabledWithExternalMonitor, (object)false), successes.Last());
+
+            controller.Close();
+            EndService(service);
+        }
+
+        [Fact]
+        public async Task IntervalsAreKeptWithinFiveToFiftyFive()
+        {
+            Process service = StartService();
+            EvbeTra controller = new EvbeTra();
+            List<(EvbeTra.Setting, object)> successes = new List<(EvbeTra.Setting, object)>();
+            controller.OnSuccess = (setting, value) => successes.Add((setting, value));
+
+            controller.SetPreDimInterval(4);
+            controller.SetTimeToLockAfterDimInterval(56);
+            Assert.Equal((EvbeTra.Setting.PreDimInterval, (object)5), successes[0]);
+            Assert.Equal(5, await controller.GetPreDimInterval());
+            Assert.Equal(55, await controller.GetTimeToLockAfterDimInterval());
+
+            controller.SetPreDimInterval(56);
+            controller.SetTimeToLockAfterDimInterval(4);
+            Assert.Equal(55, await controller.GetPreDimInterval());
+            Assert.Equal(5, await controller.GetTimeToLockAfterDimInterval());
+
+            controller.SetPreDimInterval(20);
+            controller.SetTimeToLockAfterDimInterval(30);
+            Assert.Equal(20, await controller.GetPreDimInterval());
+            Assert.Equal(30, await controller.GetTimeToLockAfterDimInterval());
+
+            controller.Close();
+            EndService(service);
+        }
+
+        [Fact]
+        public async Task ADroppedPipeFailsOneCallAndIsReopenedOnTheNext()
+        {
+            Process service = StartService();
+            EvbeTra controller = new EvbeTra();
+            List<string> errors = new List<string>();
+            controller.OnError = (setting, error) => errors.Add(error.message);
+            controller.EnableWAL();
+            Assert.True(await controller.GetWALEnabled());
+
+            EndService(service);
+            Assert.False(await controller.GetWALEnabled());
+            Assert.Equal(new[] { "Could not get WAL status. Failed to communicate with the service" }, errors);
+
+            service = StartService();
+            controller.EnableWOA();
+            Assert.True(await controller.GetWOAEnabled());
+            Assert.Single(errors);
+
+            controller.Close();
+            EndService(service);
+        }
+
+        [Fact]
+        public async Task AServiceErrorByteReachesOnError()
+        {
+            Task server = Task.Run(() =>
+            {
+                using NamedPipeServerStream pipe = new NamedPipeServerStream("EvdavelService");
+                pipe.WaitForConnection();
+                byte[] request = new byte[3];
+                pipe.ReadExactly(request);
+                pipe.Write(new byte[] { request[0], 0, 4 });
+            });
+            EvbeTra controller = new EvbeTra();
+            List<(EvbeTra.Setting, EvbeTra.Error)> errors = new List<(EvbeTra.Setting, EvbeTra.Error)>();
+            controller.OnError = (setting, error) => errors.Add((setting, error));
+            controller.OnSuccess = (setting, value) => Assert.Fail("a service error reached OnSuccess");
+
+            controller.EnableWOA();
+            await server;
+
+            (EvbeTra.Setting setting, EvbeTra.Error error) = Assert.Single(errors);
+            Assert.Equal(EvbeTra.Setting.WOAEnabled, setting);
+            Assert.Equal(EvbeTra.Error.ErrorType.SetOptionFailed, error.errorType);
+            Assert.Equal("Could not enable WOA. Error code: 4", error.message);
+            controller.Close();
+        }
+
+        [Fact]
+        public async Task WithNoServiceConnectAndEveryCallFail()
+        {
+            EvbeTra controller = new EvbeTra();
+            List<(EvbeTra.Setting, EvbeTra.Error)> errors = new List<(EvbeTra.Setting, EvbeTra.Error)>();
+            controller.OnError = (setting, error) => errors.Add((setting, error));
+
+            Assert.False(controller.Connect());
+            Assert.Equal(255, await controller.GetPreDimInterval());
+
+            Assert.Equal(new[] { EvbeTra.Setting.Connect, EvbeTra.Setting.Connect, EvbeTra.Setting.PreDimInterval },
+                errors.Select(e => e.Item1));
+            Assert.Equal(EvbeTra.Error.ErrorType.ConnectionFailed, errors[0].Item2.errorType);
+            Assert.Equal("Could not get Pre Dim Interval. Not connected to the service", errors[2].Item2.message);
+            controller.Close();
+        }
+    }
+}
