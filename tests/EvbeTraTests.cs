@@ -16,17 +16,20 @@ namespace Tests
     public class PipeCollection { }
 
     [Collection("pipe")]
-    public class EvbeTraTests
+    public sealed class EvbeTraTests : IDisposable
     {
+        readonly List<Process> services = new List<Process>();
+
         // The service stand-in, started as a process of its own; it has written its pid file once
         // it prints its first line.
-        static Process StartService()
+        Process StartService()
         {
             Process service = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "EvdavelVPS"))
             {
                 RedirectStandardOutput = true
             });
             service.StandardOutput.ReadLine();
+            services.Add(service);
             return service;
         }
 
@@ -34,7 +37,16 @@ namespace Tests
         {
             service.Kill();
             service.WaitForExit();
-            service.Dispose();
+        }
+
+        public void Dispose()
+        {
+            foreach (Process service in services)
+            {
+                if (!service.HasExited)
+                    EndService(service);
+                service.Dispose();
+            }
         }
 
         static bool Next(BlockingCollection<bool> states)
@@ -65,7 +77,7 @@ namespace Tests
         [Fact]
         public async Task EachSwitchIsStoredAndReadBackOnItsOwn()
         {
-            Process service = StartService();
+            StartService();
             EvbeTra controller = new EvbeTra();
             List<(EvbeTra.Setting, object)> successes = new List<(EvbeTra.Setting, object)>();
             controller.OnSuccess = (setting, value) => successes.Add((setting, value));
@@ -88,35 +100,26 @@ namespace Tests
             Assert.Equal((EvbeTra.Setting.EnabledWithExternalMonitor, (object)false), successes.Last());
 
             controller.Close();
-            EndService(service);
         }
 
         [Fact]
         public async Task IntervalsAreKeptWithinFiveToFiftyFive()
         {
-            Process service = StartService();
+            StartService();
             EvbeTra controller = new EvbeTra();
             List<(EvbeTra.Setting, object)> successes = new List<(EvbeTra.Setting, object)>();
             controller.OnSuccess = (setting, value) => successes.Add((setting, value));
 
-            controller.SetPreDimInterval(4);
-            controller.SetTimeToLockAfterDimInterval(56);
+            foreach ((int preDim, int toLock, int preDimKept, int toLockKept) in new[] { (4, 56, 5, 55), (56, 4, 55, 5), (20, 30, 20, 30) })
+            {
+                controller.SetPreDimInterval(preDim);
+                controller.SetTimeToLockAfterDimInterval(toLock);
+                Assert.Equal(preDimKept, await controller.GetPreDimInterval());
+                Assert.Equal(toLockKept, await controller.GetTimeToLockAfterDimInterval());
+            }
             Assert.Equal((EvbeTra.Setting.PreDimInterval, (object)5), successes[0]);
-            Assert.Equal(5, await controller.GetPreDimInterval());
-            Assert.Equal(55, await controller.GetTimeToLockAfterDimInterval());
-
-            controller.SetPreDimInterval(56);
-            controller.SetTimeToLockAfterDimInterval(4);
-            Assert.Equal(55, await controller.GetPreDimInterval());
-            Assert.Equal(5, await controller.GetTimeToLockAfterDimInterval());
-
-            controller.SetPreDimInterval(20);
-            controller.SetTimeToLockAfterDimInterval(30);
-            Assert.Equal(20, await controller.GetPreDimInterval());
-            Assert.Equal(30, await controller.GetTimeToLockAfterDimInterval());
 
             controller.Close();
-            EndService(service);
         }
 
         [Fact]
@@ -139,7 +142,6 @@ namespace Tests
             Assert.Single(errors);
 
             controller.Close();
-            EndService(service);
         }
 
         [Fact]
