@@ -1,7 +1,8 @@
 // Stand-in for the Windows message-mode named pipe client (System.IO.Pipes.NamedPipeClientStream),
 // whose ReadMode = Message .NET refuses on Linux. It connects a Unix domain socket to
 // <temp>/CoreFxPipe_<pipe name>, where .NET's own NamedPipeServerStream listens here; each reply
-// of the service is one small write, which one Read takes whole.
+// of the service is one small write, which one Read takes whole. As on Windows, a Read after the
+// service has closed the pipe returns 0 and leaves the stream unconnected.
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Threading;
@@ -69,7 +70,7 @@ namespace System.IO.Pipes
                 throw Broken(e);
             }
             if (size == 0)
-                throw Broken(null);
+                Close();
             return size;
         }
 

@@ -13,7 +13,7 @@ namespace System.ServiceProcess
         Running
     }
 
-    internal class ServiceController
+    internal class ServiceController : IDisposable
     {
         public ServiceController(string name)
         {
@@ -37,6 +37,11 @@ namespace System.ServiceProcess
                     return ServiceControllerStatus.Stopped;
                 }
             }
+        }
+
+        // Holds no handle here, so there is nothing to release.
+        public void Dispose()
+        {
         }
 
         public static ServiceController[] GetServices()

@@ -20,13 +20,7 @@ namespace Tests
                     EnableEvents(source, EventLevel.Verbose);
             }
 
-            // Event 0 is EventSource's own note that Logger's methods pass one of their two
-            // parameters; only Logger's events are kept.
-            protected override void OnEventWritten(EventWrittenEventArgs e)
-            {
-                if (e.EventId != 0)
-                    Events.Enqueue(e);
-            }
+            protected override void OnEventWritten(EventWrittenEventArgs e) => Events.Enqueue(e);
         }
 
         readonly Listener listener = new Listener();
@@ -101,6 +95,7 @@ namespace Tests
             EventWrittenEventArgs[] events = listener.Events.ToArray();
             Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, events.Select(e => e.EventId));
             Assert.Equal(new[] { "verbose", "info", "warning", "error", "operational", "admin" }, events.Select(e => (string)e.Payload[0]));
+            Assert.All(events, e => Assert.Equal(true, e.Payload[1]));
             Assert.Equal(new[] { EventLevel.Verbose, EventLevel.Informational, EventLevel.Warning, EventLevel.Error },
                 events.Take(4).Select(e => e.Level));
             Assert.Equal(new[] { EventChannel.Operational, EventChannel.Admin }, events.Skip(4).Select(e => e.Channel));

@@ -145,8 +145,9 @@ namespace Tests
         }
 
         [Fact]
-        public async Task AServiceErrorByteReachesOnError()
+        public async Task AServiceErrorByteOrAMissingReplyReachesOnError()
         {
+            // The first request gets error byte 4; the second one no reply, as the pipe is closed.
             Task server = Task.Run(() =>
             {
                 using NamedPipeServerStream pipe = new NamedPipeServerStream("EvdavelService");
@@ -154,6 +155,7 @@ namespace Tests
                 byte[] request = new byte[3];
                 pipe.ReadExactly(request);
                 pipe.Write(new byte[] { request[0], 0, 4 });
+                pipe.ReadExactly(request);
             });
             EvbeTra controller = new EvbeTra();
             List<(EvbeTra.Setting, EvbeTra.Error)> errors = new List<(EvbeTra.Setting, EvbeTra.Error)>();
@@ -161,12 +163,15 @@ namespace Tests
             controller.OnSuccess = (setting, value) => Assert.Fail("a service error reached OnSuccess");
 
             controller.EnableWOA();
-            await server;
-
             (EvbeTra.Setting setting, EvbeTra.Error error) = Assert.Single(errors);
             Assert.Equal(EvbeTra.Setting.WOAEnabled, setting);
             Assert.Equal(EvbeTra.Error.ErrorType.SetOptionFailed, error.errorType);
             Assert.Equal("Could not enable WOA. Error code: 4", error.message);
+
+            Assert.False(await controller.GetWALEnabled());
+            await server;
+            Assert.Equal((EvbeTra.Setting.WALEnabled, "Could not get WAL status. Failed to communicate with the service"),
+                (errors[1].Item1, errors[1].Item2.message));
             controller.Close();
         }
 

@@ -83,6 +83,7 @@ namespace Evdavel {
         {
             try
             {
+                pipe?.Close();
                 pipe = new NamedPipeClientStream(".", "EvdavelService", PipeDirection.InOut, PipeOptions.None);
                 pipe.Connect(pipe_timeout);
                 // Message mode makes each Read return one whole reply from the service rather than
@@ -129,7 +130,8 @@ namespace Evdavel {
         /// <summary>
         /// Sends one request and reads at most 3 bytes back. Returns the byte count read, or 0 with
         /// output null when not connected or when the pipe throws. Byte 2 of the reply is kept as
-        /// the service error code for GetError.
+        /// the service error code for GetError; a reply shorter than 2 bytes, as when the service
+        /// closes the pipe, sets the transact error.
         /// </summary>
         int Transact(in byte[] input, out byte[] output) {
 
@@ -154,6 +156,8 @@ namespace Evdavel {
                 output = new byte[3];
                 int size = pipe.Read(output, 0, output.Length);
                 pipe_error = output[2];
+                if (size < 2)
+                    transact_error = "Failed to communicate with the service";
                 return size;
             } catch {
                 transact_error = "Failed to communicate with the service" ;
@@ -163,7 +167,8 @@ namespace Evdavel {
         }
         /// <summary>
         /// Requests are always 3 bytes: id, data and a zero pad. A reply shorter than 2 bytes
-        /// yields 255, which the Get methods then treat as "off" (bool) or return as 255 (int).
+        /// yields 255, which the Get methods then treat as "off" (bool) or return as 255 (int),
+        /// and reaches OnError.
         /// </summary>
         byte WritePipeSyncAndGetResponse(byte id, byte data) {
             byte[] input = new byte[3];

@@ -44,7 +44,7 @@ namespace Evdavel
                 foreach (System.ServiceProcess.ServiceController svc in services)
                 {
                     if (svc.ServiceName == _serviceName) {
-                        ServiceController sc = new ServiceController(_serviceName);
+                        using ServiceController sc = new ServiceController(_serviceName);
                         if (sc.Status == ServiceControllerStatus.Running) {
                             if (first_time || _serviceActive != true) {
                                 _serviceActive = true;
@@ -58,6 +58,7 @@ namespace Evdavel
                             }
                         }
                     }
+                    svc.Dispose();
                 }
                 // A service that is absent on the first pass uses up the initial report; the first
                 // callback then comes only when the state differs from _serviceActive's default of

@@ -159,8 +159,7 @@ namespace SelneLix
         }
 
         /// <summary>
-        /// The writeToOutputWindow parameter is never passed on to WriteEvent, so only the message
-        /// ends up in the event.
+        /// Both parameters are passed on to WriteEvent, so the event matches its declared payload.
         /// </summary>
         [Event(1, Level = EventLevel.Verbose)]
         public void LogVerbose(string message, bool writeToOutputWindow = true)
@@ -171,7 +170,7 @@ namespace SelneLix
             {
                 // The event ID passed to WriteEvent must match the Event attribute ID on this
                 // method, or the EventSource manifest and the written events will disagree.
-                WriteEvent(1, message);
+                WriteEvent(1, message, writeToOutputWindow);
             }
         }
 
@@ -180,7 +179,7 @@ namespace SelneLix
         {
             if (IsEnabled())
             {
-                WriteEvent(2, message);
+                WriteEvent(2, message, writeToOutputWindow);
             }
         }
 
@@ -189,7 +188,7 @@ namespace SelneLix
         {
             if (IsEnabled())
             {
-                WriteEvent(3, message);
+                WriteEvent(3, message, writeToOutputWindow);
             }
         }
 
@@ -198,7 +197,7 @@ namespace SelneLix
         {
             if (IsEnabled())
             {
-                WriteEvent(4, message);
+                WriteEvent(4, message, writeToOutputWindow);
             }
         }
 
@@ -211,7 +210,7 @@ namespace SelneLix
         {
             if (IsEnabled())
             {
-                WriteEvent(5, message);
+                WriteEvent(5, message, writeToOutputWindow);
             }
         }
 
@@ -220,7 +219,7 @@ namespace SelneLix
         {
             if (IsEnabled())
             {
-                WriteEvent(6, message);
+                WriteEvent(6, message, writeToOutputWindow);
             }
         }
     }
