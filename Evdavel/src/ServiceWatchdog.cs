@@ -39,9 +39,7 @@ namespace Evdavel
                         break;
                 }
 
-                System.ServiceProcess.ServiceController[] services =
-                    System.ServiceProcess.ServiceController.GetServices();
-                foreach (System.ServiceProcess.ServiceController svc in services)
+                foreach (ServiceController svc in ServiceController.GetServices())
                 {
                     if (svc.ServiceName == _serviceName) {
                         using ServiceController sc = new ServiceController(_serviceName);
@@ -89,8 +87,7 @@ namespace Evdavel
                 if (_running)
                     return;
                 _running = true;
-                ThreadStart ts = new ThreadStart(WatchdogThread);
-                _thread = new Thread(ts);
+                _thread = new Thread(WatchdogThread);
                 _thread.Start();
             }
         }
