@@ -224,13 +224,13 @@ namespace Evdavel {
 
             // transact_error is reset at the start of every Transact, so this reflects only the
             // most recent request.
-            if (!transact_error.Equals(""))
+            if (!transaction_error.Equals(""))
             {
                 // private connection error
                 error.message += ". " + transaction_error;
                 if (OnError != null)
                     OnError(setting, error);
-            } else if (return_error != 0)
+            } else if (return_error != (int)PIPE_ERROR.OK)
             {
                 // error from the Service
                 error.message += ". Error code: " + Convert.ToString(return_error);
